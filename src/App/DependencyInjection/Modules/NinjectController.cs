@@ -1,0 +1,60 @@
+using Ninject;
+using Ninject.Modules;
+
+using System;
+
+namespace Plugin.AutoClosing.App.DependencyInjection.Modules
+{
+    public class NinjectController : IDisposable
+    {
+        public IKernel Kernel { get; private set; }
+        private readonly NinjectModule Module;
+        #region Init
+        public NinjectController(NinjectModule modul)
+        {
+            Module = modul;
+            ResetModule();
+        }
+        #endregion
+
+        public void ResetModule()
+        {
+            // Replaces Kernel with a new kernel built from the stored module.
+            Kernel = new StandardKernel(new INinjectModule[] { Module });
+        }
+
+        /// <summary>
+        /// Only Kernel changes, not Module. A later ResetModule goes back to the constructor's
+        /// module, and Dispose disposes only that one.
+        /// </summary>
+        public void SetModule(NinjectModule ninjectModule)
+        {
+            Kernel = new StandardKernel(new INinjectModule[] { ninjectModule });
+        }
+
+        #region IDispose
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        /// <summary>
+        /// Only the stored module is disposed, and only when called from Dispose, not from the
+        /// finalizer.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Module?.Dispose();
+            }
+        }
+
+        ~NinjectController()
+        {
+            Dispose(false);
+        }
+        #endregion
+    }
+}
