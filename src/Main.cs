@@ -22,7 +22,7 @@ namespace Plugin.AutoClosing
 	/// </summary>
 	public static class Main
 	{
-		private const string PluginName = "Плагин автозакрытие";
+		internal const string PluginName = "Плагин автозакрытие";
 
 		/// <summary>
 		/// Order matters: a disabled config shuts the plugin down, while a faulty one leaves it

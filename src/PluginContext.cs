@@ -1,9 +1,11 @@
 using LazyCache;
 using Ninject;
 using Plugin.AutoClosing.App.DependencyInjection.Modules;
+using Plugin.AutoClosing.App.Extensions;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Security;
 using System;
+using System.IO;
 using Ninject.Modules;
 
 namespace Plugin.AutoClosing
@@ -35,8 +37,8 @@ namespace Plugin.AutoClosing
 		public static IPluginIntegrationService Integration => Kernel.Get<IPluginIntegrationService>();
 
 		/// <summary>
-		/// Assigned from outside and null until then, which ConfigContainsError reports as a
-		/// missing config.
+		/// Assigned by Initialize and null until then or without Settings.json, which
+		/// ConfigContainsError reports as a missing config.
 		/// </summary>
 		public static Settings PluginConfig { get; set; }
 
@@ -51,9 +53,14 @@ namespace Plugin.AutoClosing
 			Controller.SetModule(module);
 		}
 
+		/// <summary>
+		/// Reads PluginConfig from Settings.json in the configs directory; without the file it
+		/// stays null.
+		/// </summary>
 		public static void Initialize()
 		{
-
+			var fileName = Path.Combine(Integration.GetConfigsDirectoryPath(), "Settings.json");
+			PluginConfig = File.Exists(fileName) ? File.ReadAllText(fileName).FromJson<Settings>() : null;
 		}
 	}
 }

@@ -4,7 +4,6 @@ using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.UI;
 
 using System;
@@ -23,11 +22,11 @@ namespace Plugin.AutoClosing.App.Extensions
         /// <summary>
         /// Проверка полного начала готовки
         /// </summary>
-        public static bool IsFullCookingStarted(this IDeliveryOrder deliveryOrder) => !deliveryOrder.Items.Any(productitem => productitem.Status != OrderItemStatus.Progress);
+        public static bool IsFullCookingStarted(this IDeliveryOrder deliveryOrder) => !deliveryOrder.Items.Any(productitem => productitem.Status != OrderItemStatus.CookingStarted);
         /// <summary>
         /// Проверка полного завершения готовки
         /// </summary>
-        public static bool IsFullCookingCompleted(this IDeliveryOrder deliveryOrder) => !deliveryOrder.Items.Any(productitem => productitem.Status != OrderItemStatus.Ready);
+        public static bool IsFullCookingCompleted(this IDeliveryOrder deliveryOrder) => !deliveryOrder.Items.Any(productitem => productitem.Status != OrderItemStatus.CookingCompleted);
 
         /// <summary>
         /// The steps are pay, then set delivered if the order is on the way, then set the close
@@ -50,7 +49,7 @@ namespace Plugin.AutoClosing.App.Extensions
             // version.
             deliveryOrder = PluginContext.Operations.GetDeliveryOrderById(deliveryOrder.Id);
             var session = PluginContext.Operations.CreateEditSession();
-            if (deliveryOrder.DeliveryStatus == DeliveryStatus.ON_WAY)
+            if (deliveryOrder.DeliveryStatus == DeliveryStatus.OnWay)
             {
                 session.SetDeliveryDelivered(deliveryOrder);
                 session.ChangeDeliveryActualDeliverTime(DateTime.Now, deliveryOrder);

@@ -4,7 +4,6 @@ using System.Reactive.Disposables;
 using Plugin.AutoClosing.App.Data;
 using Plugin.AutoClosing.App.Extensions;
 using Plugin.AutoClosing.App.Extensions.Order;
-using Plugin.Extension;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;

@@ -66,11 +66,11 @@ namespace Plugin.AutoClosing.App.Handlers
             try
             {
                 var order = args.Entity;
-                // Marking is attempted only for orders that are not deleted, are paid, pass
-                // CheckAutoClosing, are active and are not closed.
+                // Marking is attempted only for orders that are not deleted, are paid, are not
+                // yet marked, are active and are not closed.
                 if (order.Status != OrderStatus.Deleted
                     && order.IsPaid()
-                    && order.CheckAutoClosing()
+                    && !order.CheckAutoClosing()
                     && order.IsActive()
                     && !order.IsClosed())
                 {
@@ -334,7 +334,7 @@ namespace Plugin.AutoClosing.App.Handlers
                         return;
                     }
 
-                    PluginContext.Logger.InfoFormat("Заказ {0} помечен  на автозакрытие так как заказ в готовке.", deliveryOrder.Number);
+                    PluginContext.Logger.InfoFormat("Заказ {0} помечен на автозакрытие так как заказ доставлен.", deliveryOrder.Number);
                     deliveryOrder.MarkAsAutoClosing();
                 }
             }

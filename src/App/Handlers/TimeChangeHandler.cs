@@ -81,15 +81,15 @@ namespace Plugin.AutoClosing.App.Handlers
             {
                 throw new ArgumentNullException(nameof(deliveryOrder));
             }
-            // Only ON_WAY and DELIVERED orders can be marked, and each needs its own setting. Any
+            // Only OnWay and Delivered orders can be marked, and each needs its own setting. Any
             // other delivery status leaves the order unmarked, and it is checked again on the next
             // tick in the same minute.
-            if (deliveryOrder.DeliveryStatus == DeliveryStatus.ON_WAY)
+            if (deliveryOrder.DeliveryStatus == DeliveryStatus.OnWay)
             {
                 if (!pluginConfig.Default.V1DeliveryTimeCloseRuleOnWayStatus) return;
                 PluginContext.Logger.InfoFormat("Заказ {0} помечен на автозакрытие так как заказ в пути.", deliveryOrder.Number);
             }
-            else if (deliveryOrder.DeliveryStatus == DeliveryStatus.DELIVERED)
+            else if (deliveryOrder.DeliveryStatus == DeliveryStatus.Delivered)
             {
                 if (!pluginConfig.Default.V1DeliveryTimeCloseRuleDeliveredStatus) return;
                 PluginContext.Logger.InfoFormat("Заказ {0} помечен на автозакрытие так как заказ доставлен.", deliveryOrder.Number);

@@ -3,7 +3,6 @@ using Plugin.AutoClosing.App.Models.Config;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.UI;
 
 namespace Plugin.AutoClosing.App.Extensions.Order

@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Plugin.AutoClosing.App.Models.Enums;
-using Resto.Front.Api.Data.Device;
 using Resto.Front.Api.UI;
 
 namespace Plugin.AutoClosing.App.Models.Config
@@ -21,5 +20,30 @@ namespace Plugin.AutoClosing.App.Models.Config
     public interface IVersion
     {
         string VersionType { get; set; }
+    }
+
+    public class PluginConfig : IPluginConfig
+    {
+        public bool? IsEnabled { get; set; }
+        public ClosedTypes ClosedTypes { get; set; }
+        public Version Versions { get; set; }
+    }
+
+    public class ClosedTypes
+    {
+    }
+
+    public class Version
+    {
+    }
+
+    public class V1 : IVersion
+    {
+        public string VersionType { get; set; }
+    }
+
+    public class V2 : IVersion
+    {
+        public string VersionType { get; set; }
     }
 }
