@@ -1,6 +1,9 @@
+using System;
 using System.IO;
+using System.Threading;
 using Plugin.AutoClosing.App;
 using Plugin.AutoClosing.App.Extensions.Order;
+using Plugin.AutoClosing.App.Workers;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
@@ -90,6 +93,28 @@ namespace Plugin.AutoClosing.Tests
 
             TickClosingWorker();
             Assert.Equal(OrderStatus.Closed, seeded.Status);
+        }
+
+        private class CountingWorker : BaseWorker
+        {
+            public int Count;
+            public CountingWorker() : base("CountingWorker", TimeSpan.FromSeconds(1)) { }
+            public override void Elapsed() => Interlocked.Increment(ref Count);
+        }
+
+        [Fact]
+        public void WorkerStoppedAndStartedAgainRunsOneLoop()
+        {
+            var worker = new CountingWorker();
+            worker.Start();
+            SpinWait.SpinUntil(() => worker.Count == 1, 5000);
+            worker.Stop();
+            worker.Start();
+
+            // Once at each Start, then once a second.
+            Thread.Sleep(1500);
+            worker.Dispose();
+            Assert.Equal(3, worker.Count);
         }
     }
 }

@@ -2,6 +2,7 @@ using Polly;
 using Polly.Retry;
 using Resto.Front.Api;
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Plugin.AutoClosing.App.Workers
@@ -16,6 +17,7 @@ namespace Plugin.AutoClosing.App.Workers
 
 		private bool _disposed;
 		private bool _stoped;
+		private CancellationTokenSource _cancellation;
 
 		private readonly TimeSpan _interval;
 		private readonly string _name;
@@ -50,7 +52,8 @@ namespace Plugin.AutoClosing.App.Workers
 			if (_disposed || !_stoped) return;
 
 			_stoped = false;
-			_retryPolicy.ExecuteAsync(() => Execute());
+			_cancellation = new CancellationTokenSource();
+			_retryPolicy.ExecuteAsync(token => Execute(), _cancellation.Token);
 			Logger?.InfoFormat("Worker {0} started with interval: {1}", _name, _interval);
 		}
 
@@ -58,9 +61,10 @@ namespace Plugin.AutoClosing.App.Workers
 		{
 			if (_disposed || _stoped) return;
 
-			// The loop ends at its next tick, up to one interval later; an Elapsed already running
-			// finishes.
+			// The loop's wait is cancelled, so a later Start runs a single loop; an Elapsed already
+			// running finishes.
 			_stoped = true;
+			_cancellation.Cancel();
 			Logger?.InfoFormat("Worker {0} stoped", _name);
 		}
 

@@ -19,16 +19,18 @@ namespace Plugin.AutoClosing.App.DependencyInjection.Modules
 
         public void ResetModule()
         {
-            // Replaces Kernel with a new kernel built from the stored module.
+            // Replaces Kernel, disposing the old one, with a new kernel built from the stored module.
+            Kernel?.Dispose();
             Kernel = new StandardKernel(new INinjectModule[] { Module });
         }
 
         /// <summary>
         /// Only Kernel changes, not Module. A later ResetModule goes back to the constructor's
-        /// module, and Dispose disposes only that one.
+        /// module, and Dispose disposes that one with the current kernel.
         /// </summary>
         public void SetModule(NinjectModule ninjectModule)
         {
+            Kernel?.Dispose();
             Kernel = new StandardKernel(new INinjectModule[] { ninjectModule });
         }
 
@@ -40,13 +42,14 @@ namespace Plugin.AutoClosing.App.DependencyInjection.Modules
         }
 
         /// <summary>
-        /// Only the stored module is disposed, and only when called from Dispose, not from the
-        /// finalizer.
+        /// The current kernel and the stored module are disposed, only when called from Dispose,
+        /// not from the finalizer.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
+                Kernel?.Dispose();
                 Module?.Dispose();
             }
         }
