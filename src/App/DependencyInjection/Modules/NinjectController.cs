@@ -10,9 +10,9 @@ namespace Plugin.AutoClosing.App.DependencyInjection.Modules
         public IKernel Kernel { get; private set; }
         private readonly NinjectModule Module;
         #region Init
-        public NinjectController(NinjectModule modul)
+        public NinjectController(NinjectModule module)
         {
-            Module = modul;
+            Module = module;
             ResetModule();
         }
         #endregion
