@@ -56,11 +56,11 @@ namespace Plugin.AutoClosing.App
 			}
 		}
 
-		internal static AutoClosingData GetData(Guid OrderId)
+		internal static AutoClosingData GetData(Guid orderId)
 		{
 			// If an order was added more than once, the last record wins; returns null when none
 			// exists.
-			return Data.LastOrDefault(a => a.OrderId == OrderId);
+			return Data.LastOrDefault(a => a.OrderId == orderId);
 		}
 
 		internal static void RemoveOutdatedData()
